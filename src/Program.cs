@@ -394,9 +394,8 @@ namespace PelvoNo
                         }
 
                         // The log is appended in the folder of the results file. For "C:\r\t1.txt"
-                        // it is written to "C:\r\anagodb.log". A filename with no backslash makes
-                        // Substring throw, and the outer catch then exits with code 1.
-                        StreamWriter sw = new StreamWriter(filename.Substring(0, filename.Length - (filename.Length - filename.LastIndexOf('\\'))) + "\\anagodb.log", true);
+                        // it is written to "C:\r\anagodb.log", and for "t1.txt" to the current folder.
+                        StreamWriter sw = new StreamWriter(Path.Combine(Path.GetDirectoryName(filename), "anagodb.log"), true);
                         // The logged time and date are the stored values, whether they came from
                         // the file or from the defaults.
                         sw.WriteLine("Added: Test Id:" + newInd + "  Time:" + testData.time + "   Date:" + testData.date);

@@ -8,10 +8,12 @@ out=$(dotnet build src/PelvoNo.csproj -c Release -nologo 2>&1) || { echo "$out";
 exe=$PWD/src/bin/Release/net48/PelvoNo.exe schema=$PWD/db/knifedata.sql
 export LC_ALL=C.UTF-8 MONO_IOMAP=all
 passed=0 failed=0
+work=$(mktemp -d)
+trap 'rm -rf "$work"' EXIT
 
 # A new working folder, with an empty database that its config.dat names.
 new() {
-    dir=$(mktemp -d)
+    dir=$(mktemp -d -p "$work")
     mkdir -p "$dir/C:/ProgramData/Prirerel"
     sqlite3 "$dir/k.db" < "$schema"
     echo "Database=$dir/k.db" > "$dir/C:/ProgramData/Prirerel/config.dat"
@@ -41,8 +43,14 @@ import_files() {
     printf 'Person,Bo\nBladeId,K-8\nDate,01/02/2026\nTime,09:30\nScore,7\nBladeCond,worn\n#data#\n4,5\n5,6\n#end#\n' > "$dir/t2.txt"
     local day=$(date +%m/%d/%Y) now=$(date +%H:%M)
     start "$dir/t1.txt"; finish
+    is "exit" 0 $rc
     [ "$(sql 'select TestTime from t_KnifeTests')" = "$(date +%H:%M)" ] && now=$(date +%H:%M)
-    start "$dir/t2.txt"; finish
+    is "log" "Added: Test Id:1  Time:$now   Date:$day" "$(cat "$dir/anagodb.log")"
+    # named from its own folder
+    start t2.txt; finish
+    is "exit" 0 $rc
+    is "log" "Added: Test Id:1  Time:$now   Date:$day
+Added: Test Id:2  Time:09:30   Date:01/02/2026" "$(cat "$dir/anagodb.log")"
     is "tests" "1|Sharpness|$day|$now|Ann|K-7|-|0|KST-BOT300|Average|first try|-|-|left|-|-|-|-|-|-|No|0|0|N-A|0|Standard Mode|0|0|0
 2|Sharpness|01/02/2026|09:30|Bo|K-8|worn|7|KST-BOT300|Average| |-|-|-|-|-|-|-|-|-|No|0|0|N-A|0|Standard Mode|0|0|0" "$(sql 'select * from t_KnifeTests')"
     is "data" "1|10|10|0
