@@ -102,6 +102,10 @@ namespace PelvoNo
                         break;
 
                     case 2:
+                        // Each file read starts from an empty TestData and no rows, so that
+                        // nothing of a rejected file carries over.
+                        testData = new TestData();
+                        rowCount = 0;
                         try
                         {
                             StreamReader f = new StreamReader(filename);

@@ -10,6 +10,9 @@ export LC_ALL=C.UTF-8 MONO_IOMAP=all
 passed=0 failed=0
 work=$(mktemp -d)
 trap 'rm -rf "$work"' EXIT
+# A home of its own, where Mono's Open dialog keeps its settings and finds a Desktop.
+export HOME=$work
+mkdir "$work/Desktop"
 
 # A new working folder, with an empty database that its config.dat names.
 new() {
@@ -28,6 +31,10 @@ press() {
 }
 # Waits for a message box captioned $1, then presses its OK.
 box() { timeout 20 xdotool search --sync --onlyvisible --name "^$1\$" >/dev/null && press OK; }
+# Waits for the Open dialog, then types the file $1 into it.
+pick() {
+    timeout 20 xdotool search --sync --onlyvisible --name '^Open$' >/dev/null && xdotool type "$1" && xdotool key Return
+}
 sql() { sqlite3 "$dir/k.db" "$1"; }
 stored() { sql 'select count(*) from t_KnifeTests; select count(*) from t_KnifeTestData'; }
 is() { [ "$2" = "$3" ] || { ok=0; printf '  %s: expected [%s], got [%s]\n' "$1" "$2" "$3"; }; }
@@ -92,9 +99,44 @@ bad_distance() {
     is "data" "1|10|10|0" "$(sql 'select * from t_KnifeTestData')"
 }
 
+open_dialog() {
+    new
+    printf 'Person,Ann\nBladeId,K-7\n#data#\n1,10\n#end#\n' > "$dir/t.txt"
+    start; pick "$dir/t.txt"; finish
+    is "picked: exit" 0 $rc
+    is "picked: stored" "1|10|10|0" "$(sql 'select * from t_KnifeTestData')"
+    is "picked: log" 1 "$(grep -c 'Test Id:1 ' "$dir/anagodb.log")"
+    start; press Cancel; finish
+    is "cancel: exit" 0 $rc
+    start "$dir/none.txt"; box ERROR; press Cancel; finish
+    is "no such file: exit" 0 $rc
+    is "stored" "1
+1" "$(stored)"
+}
+
+retry() {
+    new
+    printf 'Person,Zed\nBladeId,Z-1\nScore,9\n#data#\n5,50\n6,60\n' > "$dir/nodata.txt"
+    printf 'Label1,x\nmemo\n#data#\n#end#\n' > "$dir/format.txt"
+    printf 'BladeId,B-9\n#data#\n1,10\n2,20\n3,30\n#end#\n' > "$dir/noperson.txt"
+    printf 'Person,Ann\nBladeId,B-9\n#data#\n1,10\n2,20\n3,30\n#end#\n' > "$dir/good.txt"
+    start "$dir/nodata.txt"; box ERROR; pick "$dir/noperson.txt"; box ERROR; finish
+    is "refused: exit" 0 $rc
+    is "refused: stored" "0
+0" "$(stored)"
+    start "$dir/nodata.txt"; box ERROR; pick "$dir/format.txt"; box ERROR; pick "$dir/good.txt"; finish
+    is "stored: exit" 0 $rc
+    is "stored: test" "1|Ann|B-9|0|-" "$(sql 'select TestID, PersonID, KnifeID, Score, TaskID from t_KnifeTests')"
+    is "stored: data" "1|10|10|0
+1|20|20|1
+1|30|30|2" "$(sql 'select * from t_KnifeTestData')"
+}
+
 t import_files
 t missing_person
 t database_not_found
 t bad_distance
+t open_dialog
+t retry
 echo "$passed passed, $failed failed"
 [ $failed = 0 ]
