@@ -23,18 +23,17 @@ new() {
 }
 start() { (cd "$dir" && exec timeout 60 mono "$exe" "$@") & pid=$!; }
 finish() { wait $pid; rc=$?; }
+# Waits for a visible window named $1 and prints its id.
+window() { timeout 20 xdotool search --sync --onlyvisible --name "^$1\$" | head -1; }
 # Waits for the window named $1 and clicks it.
 press() {
-    local id
-    id=$(timeout 20 xdotool search --sync --onlyvisible --name "^$1\$" | head -1)
+    local id=$(window "$1")
     [ -n "$id" ] && xdotool mousemove --window "$id" 5 5 click 1
 }
 # Waits for a message box captioned $1, then presses its OK.
-box() { timeout 20 xdotool search --sync --onlyvisible --name "^$1\$" >/dev/null && press OK; }
+box() { [ -n "$(window "$1")" ] && press OK; }
 # Waits for the Open dialog, then types the file $1 into it.
-pick() {
-    timeout 20 xdotool search --sync --onlyvisible --name '^Open$' >/dev/null && xdotool type "$1" && xdotool key Return
-}
+pick() { [ -n "$(window Open)" ] && xdotool type "$1" && xdotool key Return; }
 sql() { sqlite3 "$dir/k.db" "$1"; }
 stored() { sql 'select count(*) from t_KnifeTests; select count(*) from t_KnifeTestData'; }
 is() { [ "$2" = "$3" ] || { ok=0; printf '  %s: expected [%s], got [%s]\n' "$1" "$2" "$3"; }; }
@@ -51,7 +50,9 @@ import_files() {
     local day=$(date +%m/%d/%Y) now=$(date +%H:%M)
     start "$dir/t1.txt"; finish
     is "exit" 0 $rc
-    [ "$(sql 'select TestTime from t_KnifeTests')" = "$(date +%H:%M)" ] && now=$(date +%H:%M)
+    # the minute may have turned during the run
+    local stored_time=$(sql 'select TestTime from t_KnifeTests')
+    [ "$stored_time" = "$(date +%H:%M)" ] && now=$stored_time
     is "log" "Added: Test Id:1  Time:$now   Date:$day" "$(cat "$dir/anagodb.log")"
     # named from its own folder
     start t2.txt; finish
