@@ -106,9 +106,10 @@ namespace PelvoNo
                         // nothing of a rejected file carries over.
                         testData = new TestData();
                         rowCount = 0;
+                        StreamReader f = null;
                         try
                         {
-                            StreamReader f = new StreamReader(filename);
+                            f = new StreamReader(filename);
                             String oneline;
                             // read file contents
                             while ((oneline = f.ReadLine()) != "#data#")
@@ -205,6 +206,15 @@ namespace PelvoNo
                             fsmState--;
                             break;
                         }
+                        finally
+                        {
+                            // The results file is closed on every path, so that a rejected file
+                            // is not held open while the dialog asks for another.
+                            if (f != null)
+                            {
+                                f.Close();
+                            }
+                        }
                         //fill mandatory fields, then try to connect to database
                         if (testData.date == null || testData.date.Length == 0)
                         {
@@ -286,6 +296,7 @@ namespace PelvoNo
                                 kDb = sf.ReadLine();
                             }
                             while (!(kDb.StartsWith("Database")));
+                            sf.Close();
                             kDb = kDb.Substring(kDb.IndexOf('=') + 1, kDb.Length - (kDb.IndexOf('=') + 1));
                         }
                         catch
